@@ -1,0 +1,11 @@
+namespace IIS.Actions.IIS7.API
+{
+    /// <summary>
+    /// How an application pool handles requests.
+    /// </summary>
+    internal enum PipelineMode 
+    { 
+        Integrated, 
+        Classic 
+    } 
+}
