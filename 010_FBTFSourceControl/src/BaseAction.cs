@@ -1,4 +1,5 @@
 using Interop.FB40CustomActionInterfaces;
+using RentaRel.TeamFoundation.WorkItems;
 
 namespace FBTFSourceControl
 {

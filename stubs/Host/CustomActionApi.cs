@@ -35,7 +35,7 @@ namespace RentaRel.CustomActionApi
 
 		public void AddArgument(string name, string value, Quoting quoting)
 		{
-			_arguments.Add(value == null ? Quote(name, quoting) : name + DefNameValueSeparator + Quote(value, quoting));
+			_arguments.Add(string.IsNullOrEmpty(value) ? Quote(name, quoting) : name + DefNameValueSeparator + Quote(value, quoting));
 		}
 
 		public void AddArgument(string name, string value, FB40.ArgQuoteType quote) { AddArgument(name, value, ToQuoting((int)quote)); }

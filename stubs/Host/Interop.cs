@@ -21,6 +21,7 @@ namespace RentaRel.CustomActionApi.Interop
 		string get_PropertyAsString(string Name);
 		bool get_PropertyAsBoolean(string Name);
 		int get_PropertyAsInteger(string Name);
+		double get_PropertyAsDouble(string Name);
 		IStringsObject get_PropertyAsStrings(string Name);
 	}
 
@@ -55,7 +56,7 @@ namespace RentaRel.CustomActionApi.Interop
 		void SendLogMessage(string Message, StatusType Status);
 		string ExpandExpression(string Expression, bool Required);
 		bool TryExpandExpression(string Name, string Expression, bool Required, ref string Result);
-		void SetVariable(string Name, string Value);
+		void SetVariable(string Name, object Value);
 		string DecryptString(string Value);
 		IOptionsObject GetOptionsObject(string Category, string Name);
 		ICustomActionEvents ActionEvents();

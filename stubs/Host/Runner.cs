@@ -149,9 +149,9 @@ namespace HostStandIn
 			}
 		}
 
-		public void SetVariable(string Name, string Value)
+		public void SetVariable(string Name, object Value)
 		{
-			Variables[Name] = Value;
+			Variables[Name] = Convert.ToString(Value, CultureInfo.InvariantCulture);
 			_log.WriteLine("Variable " + Name + " = " + Value);
 		}
 
@@ -180,7 +180,9 @@ namespace HostStandIn
 			{
 				executable = Path.Combine(BinFolder(), executable.Substring(executable.LastIndexOfAny(new[] { '\\', '/' }) + 1));
 			}
-			ProcessStartInfo info = new ProcessStartInfo(executable, arguments)
+			// Mono splits the line as a Unix shell would; doubling each backslash that does not quote
+			// a quote keeps it literal, as Windows reads it.
+			ProcessStartInfo info = new ProcessStartInfo(executable, Regex.Replace(arguments, @"\\(?!"")", @"\\"))
 			{
 				UseShellExecute = false,
 				RedirectStandardOutput = true,
