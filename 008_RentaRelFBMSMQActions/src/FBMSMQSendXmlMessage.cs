@@ -6,8 +6,8 @@ using RentaRel.CustomActionApi.Interop;
 namespace RentaRel.FBMSMQActions
 {
 	/// <summary>
-	/// Opens the queue, then builds an instance of the named type from an assembly and sets each
-	/// public property and field to an empty string.
+	/// Opens the queue, then builds an instance of the named type from an assembly, sets each
+	/// public property and field to an empty string and sends it with the queue's formatter.
 	/// </summary>
 	public class FBMSMQSendXmlMessage : ICustomAction
 	{
@@ -40,8 +40,8 @@ namespace RentaRel.FBMSMQActions
 			{
 				try
 				{
-					// Load, type lookup and member assignment failures are all swallowed, and the
-					// step still returns true.
+					// Load, type lookup, member assignment and send failures are all swallowed, and
+					// the step still returns true.
 					Assembly assemblyFile = Assembly.LoadFile(assemblyPath);
 					Type type = assemblyFile.GetType(typeName, true);
 					object obj = Activator.CreateInstance(type);
@@ -57,6 +57,7 @@ namespace RentaRel.FBMSMQActions
 						FieldInfo fieldInfo = fields[j];
 						fieldInfo.SetValue(obj, "");
 					}
+					messageQueue.Send(obj);
 				}
 				catch
 				{
