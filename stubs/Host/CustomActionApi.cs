@@ -118,11 +118,17 @@ namespace RentaRel.CustomActionApi
 			return Context.GetOptionsObject(category, page).Properties.get_PropertyAsString(name);
 		}
 
-		public string ExpandExpression(string expression) { return Context.ExpandExpression(expression, true); }
+		public string ExpandExpression(string expression) { return Expand(expression, true); }
 
 		public string ExpandProperty(string name) { return ExpandProperty(name, true); }
 
-		public string ExpandProperty(string name, bool required) { return Context.ExpandExpression(GetString(name), required); }
+		public string ExpandProperty(string name, bool required) { return Expand(GetString(name), required); }
+
+		// Validation expands through the validate context, execution through the execute one.
+		private string Expand(string expression, bool required)
+		{
+			return Context != null ? Context.ExpandExpression(expression, required) : _validateContext.ExpandExpression(expression, required);
+		}
 
 		public void SendMessage(string format, params object[] args)
 		{

@@ -46,6 +46,7 @@ namespace RentaRel.CustomActionApi.Interop
 	public interface ICustomActionValidateContext
 	{
 		IPropertiesObject Properties { get; }
+		string ExpandExpression(string Expression, bool Required);
 		void SendValidationErrorMessage(string PropertyName, string Message);
 	}
 
