@@ -65,7 +65,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge
             _delphiClassInfoSource = ClassInfoFactory;
             AppDomain currentDomain = AppDomain.CurrentDomain;
             AssemblyName assemblyName = new AssemblyName("RentaRel.GeneratedWrappers");
-            _assemblyBuilder = currentDomain.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
+            _assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
             _moduleBuilder = _assemblyBuilder.DefineDynamicModule(assemblyName.Name + ".dll");
         }
         /// <summary>

@@ -1,0 +1,1 @@
+function Get-Greeting($name) { "Hello, $name" }
