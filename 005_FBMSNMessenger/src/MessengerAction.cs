@@ -1,6 +1,7 @@
 using System;
 using Interop.FB40CustomActionInterfaces;
 using WelvaRo.DotMSN;
+using Core = WelvaRo.DotMSN.Core;
 using System.Threading;
 
 
