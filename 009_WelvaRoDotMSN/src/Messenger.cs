@@ -13,8 +13,7 @@ namespace WelvaRo.DotMSN
 	/// <summary>Error codes the server sends in place of a reply.</summary>
 	public enum MSNError
 	{
-		SyntaxError = 200, InvalidUser = 201, UserNotOnline = 217, AlreadyInMode = 218,
-		NotAllowedWhenOffline = 913, AuthenticationFailed = 911, ServerUnavailable = 600
+		SyntaxError = 200, UserNotOnline = 217, AuthenticationFailed = 911
 	}
 
 	public class MSNException : Exception
@@ -105,12 +104,12 @@ namespace WelvaRo.DotMSN
 	{
 		private readonly Messenger _messenger;
 		private readonly Queue<Conversation> _waiting = new Queue<Conversation>();
+		private readonly List<string> _contactList = new List<string>();
 		private int _contacts = -1;
 
 		internal Nameserver(Messenger messenger)
 		{
 			_messenger = messenger;
-			Contacts = new List<string>();
 		}
 
 		public event ErrorReceivedEventHandler ServerErrorReceived;
@@ -120,8 +119,6 @@ namespace WelvaRo.DotMSN
 		public event EventHandler SynchronizationCompleted;
 
 		public bool IsSignedIn { get; private set; }
-
-		public List<string> Contacts { get; private set; }
 
 		public void SynchronizeContactList() { _messenger.NameserverProcessor.Send("SYN", "0"); }
 
@@ -150,8 +147,8 @@ namespace WelvaRo.DotMSN
 							if (SignedIn != null) SignedIn(this, EventArgs.Empty);
 						}
 						break;
-					case "SYN": _contacts = int.Parse(command[3]); Contacts.Clear(); Synchronized(); break;
-					case "LST": Contacts.Add(command[1]); Synchronized(); break;
+					case "SYN": _contacts = int.Parse(command[3]); _contactList.Clear(); Synchronized(); break;
+					case "LST": _contactList.Add(command[1]); Synchronized(); break;
 					case "CHG": _messenger.Owner.Confirm(command[2]); break;
 					case "XFR":
 						string[] address = command[3].Split(':');
@@ -177,7 +174,7 @@ namespace WelvaRo.DotMSN
 
 		private void Synchronized()
 		{
-			if (Contacts.Count == _contacts && SynchronizationCompleted != null) SynchronizationCompleted(this, EventArgs.Empty);
+			if (_contactList.Count == _contacts && SynchronizationCompleted != null) SynchronizationCompleted(this, EventArgs.Empty);
 		}
 
 		/// <summary>The MD5 answer to the server's challenge: the hex digest of challenge and password.</summary>

@@ -66,9 +66,7 @@ namespace HostStandIn
 	{
 		internal readonly Dictionary<string, string> Parameters = new Dictionary<string, string>();
 
-		public ActionEvent get_ActionEventsByName(string Name) { return this; }
-
-		ICustomActionEvent ICustomActionEvents.get_ActionEventsByName(string Name) { return this; }
+		public ICustomActionEvent get_ActionEventsByName(string Name) { return this; }
 
 		FB50.IFBCustomActionEvent FB50.IFBCustomActionEvents.get_ActionEventsByName(string Name) { return this; }
 
@@ -158,9 +156,7 @@ namespace HostStandIn
 		// The host's secret store is not rebuilt: values are kept as given.
 		public string DecryptString(string Value) { return Value; }
 
-		public ActionEvent ActionEvents() { return _events; }
-
-		ICustomActionEvents ICustomActionExecuteContext.ActionEvents() { return _events; }
+		public ICustomActionEvents ActionEvents() { return _events; }
 
 		FB50.IFBCustomActionEvents FB50.IFBCustomActionExecuteContext.ActionEvents() { return _events; }
 

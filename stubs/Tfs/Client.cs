@@ -17,12 +17,9 @@ namespace Microsoft.TeamFoundation.Client
 		public TeamFoundationServer(string location, NetworkCredential credential)
 		{
 			Location = location;
-			Credential = credential;
 		}
 
 		public string Location { get; private set; }
-
-		public NetworkCredential Credential { get; private set; }
 
 		/// <summary>Reaches the server: here, the store file must exist.</summary>
 		public void Authenticate()

@@ -57,10 +57,7 @@ namespace System.Management
 		public ManagementScope(string path, ConnectionOptions options)
 		{
 			_path = path;
-			Options = options;
 		}
-
-		public ConnectionOptions Options { get; private set; }
 
 		internal string StoreFile { get; private set; }
 

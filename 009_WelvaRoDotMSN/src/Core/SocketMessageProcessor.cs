@@ -37,8 +37,6 @@ namespace WelvaRo.DotMSN.Core
 
 		internal event CommandReceivedEventHandler CommandReceived;
 
-		internal event EventHandler Disconnected;
-
 		public bool Connected
 		{
 			get { return _client != null && _client.Connected; }
@@ -103,11 +101,6 @@ namespace WelvaRo.DotMSN.Core
 			lock (this) _stream.Write(data, 0, data.Length);
 		}
 
-		internal void Disconnect()
-		{
-			if (_client != null) _client.Close();
-		}
-
 		private void Read()
 		{
 			try
@@ -129,7 +122,6 @@ namespace WelvaRo.DotMSN.Core
 			{
 			}
 			_client = null;
-			if (Disconnected != null) Disconnected(this, EventArgs.Empty);
 		}
 
 		private string ReadLine()
