@@ -452,7 +452,7 @@ namespace FBTFSourceControl
 					name = name + ";" + owner;
 				}
 			}
-			CommandLine.AddArgument(name, null, qtNone);
+			CommandLine.AddArgument(name, null, qtAutoDouble);
 		}
 
 		/// <summary>

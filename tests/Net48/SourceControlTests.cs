@@ -38,6 +38,7 @@ namespace Net48.Tests
 		[InlineData("BranchAction", "tf [branch] [$/A] [$/B b] [/version:T] [/lock:none] [/noprompt] [/recursive]", "fromPath", "$/A", "toPath", "$/B b", "doGet", "true")]
 		[InlineData("MergeAction", "tf [merge] [/recursive] [/discard] [/version:T] [/preview] [/noprompt] [$/A] [$/B]", "fromPath", "$/A", "toPath", "$/B", "force", "false", "candidate", "false", "discard", "true", "preview", "true", "baseless", "false")]
 		[InlineData("DeleteShelveSetAction", "tf [shelve] [/delete] [s;o]", "shelvesetname", "s", "useOwner", "true", "Owner", "o")]
+		[InlineData("DeleteShelveSetAction", "tf [shelve] [/delete] [Nightly build fix;CORP\\dave]", "shelvesetname", "Nightly build fix", "useOwner", "true", "Owner", "CORP\\dave")]
 		[InlineData("MapWorkFolderAction", "tf [workfold] [/map] [/s:http://s] [$/A] [/tmp]", "localPath", "/tmp", "serverName", "http://s", "useWorkspace", "false", "remotePath", "$/A")]
 		public void EachActionRunsItsCommandThroughTf(string action, string echo, params string[] properties)
 		{
