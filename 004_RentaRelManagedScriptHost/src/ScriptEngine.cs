@@ -42,7 +42,7 @@ namespace RentaRel.ManagedScriptHost
             TriggerFilesWrapper.TryWrapFBTriggerFiles(Params);
             VariablesWrapper.TryWrapFBVariables(Params);
             string modulePath = Environment.GetEnvironmentVariable("PSModulePath") ?? "";
-            if (!string.IsNullOrEmpty(_libraryPath) && !modulePath.Contains(_libraryPath))
+            if (!string.IsNullOrEmpty(_libraryPath) && Array.IndexOf(modulePath.Split(Path.PathSeparator), _libraryPath) < 0)
                 Environment.SetEnvironmentVariable("PSModulePath", _libraryPath + Path.PathSeparator + modulePath);
 
             using (Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault()))

@@ -119,6 +119,8 @@ namespace Net10.Tests
 			Directory.CreateDirectory(Path.Combine(library, "Greeting"));
 			File.WriteAllText(Path.Combine(library, "Greeting", "Greeting.psm1"), "function Get-Greeting { 'hello' }");
 			_engine.SetLibraryPath(library);
+			// A longer entry that starts with the library path does not count as the library path.
+			Environment.SetEnvironmentVariable("PSModulePath", library + "2");
 			Assert.True(Run("Import-Module Greeting; Get-Greeting"));
 			Assert.Contains("out hello", _callback.Lines);
 		}
