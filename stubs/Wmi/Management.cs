@@ -150,7 +150,7 @@ namespace System.Management
 				switch (methodName)
 				{
 					case "GetState": return state;
-					case "Start": element.SetAttributeValue("State", 1); break;
+					case "Start": element.SetAttributeValue("State", 1); element.SetAttributeValue("StoppedAt", null); break;
 					// A stop takes a moment: the object reports Stopping for a second, then Stopped.
 					case "Stop": element.SetAttributeValue("State", 2); element.SetAttributeValue("StoppedAt", DateTime.UtcNow.AddSeconds(1).ToString("o")); break;
 					case "Recycle": if (state != 1) throw new ManagementException("The service has not been started."); break;
