@@ -54,10 +54,10 @@ namespace RentaRel.ATWindowsSecurity
 				string s = value.get_Strings(i);
 				if(!string.IsNullOrEmpty(s))
 				{
-					// Only the first five characters are compared, without regard to case;
-					// anything that does not start with "Allow" goes to the deny list. The part
-					// after the first ':' is kept, or the whole string if there is no colon.
-					if (string.Compare(s.Substring(0,5),"Allow",true) == 0)
+					// Anything that does not start with "Allow", without regard to case, goes to
+					// the deny list, a name shorter than that too. The part after the first ':' is
+					// kept, or the whole string if there is no colon.
+					if (s.StartsWith("Allow", StringComparison.OrdinalIgnoreCase))
 						allowList.Add(s.Substring(s.IndexOf(':') + 1));
 					else
 						denyList.Add(s.Substring(s.IndexOf(':') + 1));

@@ -48,8 +48,8 @@ namespace RentaRel.ATWindowsSecurity
 					// Replacing child permissions forces the new rule to reach the folder, its
 					// subfolders and files, whatever index was chosen.
 					applyToItemIndex = (int)ApplyToItemIndex.DirectorySubdirectoriesFiles;
-					// Runs before the folder's ACL is read, so the read reflects the cleaned state
-					// that the new rules are added to.
+					// Cleans everything below the folder, so the children keep only what they
+					// inherit; the folder's own rules stay.
 					RecursiveClean(directory);
 				}
 				
@@ -120,9 +120,9 @@ namespace RentaRel.ATWindowsSecurity
 			switch (index)
 			{
 				case ApplyToItemIndex.DirectoryOnly:
-					// NoPropagateInherit with no inheritance flags keeps the rule on this folder
-					// only.
-					propagationFlag = PropagationFlags.NoPropagateInherit;
+					// No inheritance flags keep the rule on this folder only; a folder's ACL refuses
+					// propagation flags without them.
+					propagationFlag = PropagationFlags.None;
 					break;
 				case ApplyToItemIndex.DirectorySubdirectories:
 					inheritanceFlag = InheritanceFlags.ContainerInherit;
@@ -152,13 +152,18 @@ namespace RentaRel.ATWindowsSecurity
 		
 		public void RecursiveClean(DirectoryInfo parent)
 		{
-			// Children are handled before their parent; a subfolder that fails is logged as a
-			// warning and the walk continues.
+			// Children are handled before their parent, and the parent itself is left as it is; a
+			// subfolder that fails is logged as a warning and the walk continues.
 			foreach (DirectoryInfo info in parent.GetDirectories())
 			{
 				try
 				{
 					RecursiveClean(info);
+					DirectorySecurity directorySecurity = info.GetAccessControl(AccessControlSections.All);
+
+					RemoveAllExistingRules(directorySecurity, false);
+					directorySecurity.SetAccessRuleProtection(false, false);
+					info.SetAccessControl(directorySecurity);
 				}
 				catch
 				{
@@ -182,14 +187,6 @@ namespace RentaRel.ATWindowsSecurity
 				{
 					SendLogMessage(StatusType.isfWarning, "Could not replace permissions on {0}.",info.FullName);
 				}
-			}
-
-			{
-				DirectorySecurity directorySecurity = parent.GetAccessControl(AccessControlSections.All);
-
-				RemoveAllExistingRules(directorySecurity, false);
-				directorySecurity.SetAccessRuleProtection(false, false);
-				parent.SetAccessControl(directorySecurity);
 			}
 		}
 	}

@@ -48,7 +48,7 @@ namespace RentaRel.ATWindowsSecurity {
 					// Each rule is "Allow:<rights>" or another prefix followed by ':'; the text
 					// after the first ':' is kept, and anything not starting with "Allow"
 					// (case-insensitive) counts as a deny rule.
-					if (string.Compare(MyRule.Substring(0,5),"Allow",true) == 0) { AllowRules.Add(MyRule.Substring(MyRule.IndexOf(':')+1)); }
+					if (MyRule.StartsWith("Allow", StringComparison.OrdinalIgnoreCase)) { AllowRules.Add(MyRule.Substring(MyRule.IndexOf(':')+1)); }
 					else { DenyRules.Add(MyRule.Substring(MyRule.IndexOf(':')+1)); }
 				}
 			}
@@ -86,7 +86,7 @@ namespace RentaRel.ATWindowsSecurity {
 			for(int i=0;i<Rules.Count;i++) {
 				MyRule = Rules.get_Strings(i);
 				if (!string.IsNullOrEmpty(MyRule)) {
-					if (string.Compare(MyRule.Substring(0,5),"Allow",true) == 0) { AllowRules.Add(MyRule.Substring(MyRule.IndexOf(':')+1)); }
+					if (MyRule.StartsWith("Allow", StringComparison.OrdinalIgnoreCase)) { AllowRules.Add(MyRule.Substring(MyRule.IndexOf(':')+1)); }
 					else { DenyRules.Add(MyRule.Substring(MyRule.IndexOf(':')+1)); }
 				}
 			}
@@ -126,9 +126,9 @@ namespace RentaRel.ATWindowsSecurity {
 			switch(index)
 			{
 				case ApplyToItemIndex.DirectoryOnly:
-					// The rule applies to this folder, and NoPropagateInherit keeps it from
-					// passing further down.
-					propagationFlag = PropagationFlags.NoPropagateInherit;
+					// With no inheritance flags the rule applies to this folder alone; a folder's
+					// ACL refuses propagation flags without them.
+					propagationFlag = PropagationFlags.None;
 					break;
 				case ApplyToItemIndex.DirectorySubdirectories:
 					inheritanceFlag = InheritanceFlags.ContainerInherit;
