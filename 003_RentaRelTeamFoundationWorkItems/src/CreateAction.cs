@@ -84,14 +84,16 @@ namespace RentaRel.TeamFoundation.WorkItems
                     bool failIfExists = props.get_PropertyAsBoolean("FailIfExists");
                     bool editIfExists = props.get_PropertyAsBoolean("EditIfExists");
 
-                    // The existing-item check matches only on work item type and title.
+                    // The existing-item check matches on project, work item type and title.
                     if (failIfExists || editIfExists)
                     {
                         Context.SendLogMessage("Checking to see if work item already exists...", StatusType.msgInformation);
                         String query = "SELECT Id FROM WorkItems " +
-                                       "WHERE [Work Item Type] = @itemType " +
+                                       "WHERE [Team Project] = @project " +
+                                       "AND [Work Item Type] = @itemType " +
                                        "AND [Title] = @title";
                         Dictionary<string, string> queryParams = new Dictionary<string, string>();
+                        queryParams.Add("project", project.Name);
                         queryParams.Add("itemType", itemTypeName);
                         queryParams.Add("title", newItemName);
                         // The count is taken first, and then the first matching item is read and

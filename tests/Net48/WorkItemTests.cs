@@ -89,6 +89,14 @@ namespace Net48.Tests
 			host.Context.Store.set_PropertyAsString("FailIfExists", "true");
 			Assert.False(host.Run(new CreateAction()));
 			Assert.Contains("The specified work item (New bug) of type Bug already exists in this project.", host.Log.ToString());
+
+			// The same type and title in another project is no match.
+			string store = host.Context.Store.get_PropertyAsString("serverName");
+			File.WriteAllText(store, File.ReadAllText(store).Replace("<type name=\"Task\">", "<type name=\"Bug\" /><type name=\"Task\">"));
+			foreach (string[] property in new[] { new[] { "projectName", "Beta" }, new[] { "fields", "" }, new[] { "values", "" } })
+				host.Context.Store.set_PropertyAsString(property[0], property[1]);
+			Assert.True(host.Run(new CreateAction()), host.Log.ToString());
+			Assert.Equal("6", host.Context.Variables["Id"]);
 		}
 
 		[Fact]
