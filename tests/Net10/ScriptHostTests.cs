@@ -76,8 +76,8 @@ namespace Net10.Tests
 			factory.Initialise(new ClassInfoFactory());
 			object wrapper = factory.CreateWrapper(new BuildInfo { Name = "N", Number = 3, Parent = new BuildInfo { Name = "P" } }, ClassInfoFactory.BuildInfoClass);
 			_params.Add("Build", wrapper);
-			Assert.True(Run("\"$($Build.Name) $($Build.Number) $($Build.Parent.Name) $($Build.Describe())\""));
-			Assert.Contains("out N 3 P N #3", _callback.Lines);
+			Assert.True(Run("\"$($Build.Name) $($Build.Number) $($Build.Parent.Name) $($Build.Describe()) $($null -eq $Build.Parent.Parent)\""));
+			Assert.Contains("out N 3 P N #3 True", _callback.Lines);
 			object second = factory.CreateWrapper(new BuildInfo(), ClassInfoFactory.BuildInfoClass);
 			Assert.Same(wrapper.GetType(), second.GetType());
 			Assert.Same(typeof(BaseWrapperObject), wrapper.GetType().GetProperty("Parent").PropertyType);
