@@ -103,9 +103,12 @@ namespace IIS.Actions.IIS7.API
 
     /// <summary>
     /// Property setters change only the local copy; nothing reaches the server until Put runs here.
+    /// Edits made through VirtualDirectoryDefaults are set back on the application first.
     /// </summary>
     public void CommitChanges()
     {
+      if (_cachedVirtualDirectoryDefaults != null)
+        _applicationObject.SetPropertyValue("VirtualDirectoryDefaults", _cachedVirtualDirectoryDefaults.VirtualDirectoryDefaultsObject);
       _applicationObject.Put();
     }
 

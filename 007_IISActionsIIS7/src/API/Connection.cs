@@ -43,13 +43,13 @@ namespace IIS.Actions.IIS7.API
       ConnectionOptions connection = new ConnectionOptions();
       // A remote server may be slow to answer; each call waits up to five minutes.
       connection.Timeout = TimeSpan.FromMinutes(5);
+      // The WebAdministration namespace requires packet privacy, so the password and data are
+      // encrypted on the wire, with or without explicit credentials.
+      connection.Authentication = AuthenticationLevel.PacketPrivacy;
 
-      // With no user name, the current process identity is used and only the timeout is set.
+      // With no user name, the current process identity is used.
       if (!string.IsNullOrEmpty(username))
       {
-        // Explicit credentials require packet privacy so the password and data are encrypted on
-        // the wire.
-        connection.Authentication = AuthenticationLevel.PacketPrivacy;
         connection.Impersonation = ImpersonationLevel.Impersonate;
 
         connection.Username = username;

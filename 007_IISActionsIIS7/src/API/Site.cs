@@ -110,6 +110,8 @@ namespace IIS.Actions.IIS7.API
     /// </summary>
     public void CommitChanges()
     {
+      if (_cachedApplicationDefaults != null)
+        _siteObject.SetPropertyValue("ApplicationDefaults", _cachedApplicationDefaults.ApplicationsDefaultObject);
       _siteObject.Put();
     }
 
