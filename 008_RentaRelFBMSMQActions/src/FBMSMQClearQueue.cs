@@ -40,6 +40,10 @@ namespace RentaRel.FBMSMQActions
 				Context.SendLogMessage(string.Concat("An error occured while clearing the queue: ", exception.Message), StatusType.Error);
 				return false;
 			}
+			finally
+			{
+				messageQueue.Close();
+			}
 			return true;
 		}
 

@@ -32,6 +32,7 @@ namespace RentaRel.FBMSMQActions
 				MessageQueue messageQueue = MessageQueue.Create(queuePath, transactional);
 				this.LogQueueInfo(Context, messageQueue);
 				this.UpdateVariables(Context, messageQueue);
+				messageQueue.Close();
 			}
 			catch (MessageQueueException messageQueueException)
 			{

@@ -41,6 +41,12 @@ namespace RentaRel.FBMSMQActions
 			try
 			{
 				messageQueue.MessageReadPropertyFilter.Priority = true;
+				// An existing file is never overwritten, so it is checked before a message is taken
+				// off the queue.
+				if ((MessageBodyType)bodyType == MessageBodyType.BinaryFile && !FBMSMQCommon.StringIsNullOrEmpty(bodyFilename) && File.Exists(bodyFilename))
+				{
+					throw new IOException("File to write body to already exists");
+				}
 				// TimeOut is in minutes; the message is only taken off the queue when the wait
 				// ends with one available.
 				IAsyncResult asyncResult = messageQueue.BeginReceive(new TimeSpan(0, timeOut, 0));
@@ -76,12 +82,6 @@ namespace RentaRel.FBMSMQActions
 				}
 				else if (messageBodyType == MessageBodyType.BinaryFile && !FBMSMQCommon.StringIsNullOrEmpty(bodyFilename))
 				{
-					// An existing file is never overwritten, but by this point the message has
-					// already been removed.
-					if (File.Exists(bodyFilename))
-					{
-						throw new IOException("File to write body to already exists");
-					}
 					File.WriteAllBytes(bodyFilename, (byte[])messageBody);
 				}
 			}

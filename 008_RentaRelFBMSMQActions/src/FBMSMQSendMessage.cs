@@ -122,6 +122,10 @@ namespace RentaRel.FBMSMQActions
 				Context.SendLogMessage(string.Concat("An error occured while sending the message: ", exception.Message), StatusType.Error);
 				return false;
 			}
+			finally
+			{
+				messageQueue.Close();
+			}
 			return true;
 		}
 

@@ -40,8 +40,8 @@ namespace RentaRel.FBMSMQActions
 			{
 				try
 				{
-					// Load, type lookup, member assignment and send failures are all swallowed, and
-					// the step still returns true.
+					// Load, type lookup, member assignment and send failures are logged, and the step
+					// returns false.
 					Assembly assemblyFile = Assembly.LoadFile(assemblyPath);
 					Type type = assemblyFile.GetType(typeName, true);
 					object obj = Activator.CreateInstance(type);
@@ -59,8 +59,10 @@ namespace RentaRel.FBMSMQActions
 					}
 					messageQueue.Send(obj);
 				}
-				catch
+				catch (Exception exception)
 				{
+					Context.SendLogMessage(string.Concat("An error occured while sending the message: ", exception.Message), StatusType.Error);
+					return false;
 				}
 			}
 			finally

@@ -73,6 +73,9 @@ namespace Net48.Tests
 			Assert.Equal(File.ReadAllBytes(source), File.ReadAllBytes(target));
 			Assert.Contains("File to write body to already exists",
 				Run(new FBMSMQPeekMessage(), false, queue, "MessageBodyType", "1", "MessageBodyBinaryFilename", target).Log.ToString());
+			// A receive into an existing file fails and leaves the message in the queue.
+			Run(new FBMSMQReceiveMessage(), false, queue, "MessageBodyType", "1", "MessageBodyBinaryFilename", target);
+			Run(new FBMSMQReceiveMessage(), true, queue, "MessageBodyType", "1", "MessageBodyBinaryFilename", target + "2");
 		}
 
 		[Fact]
@@ -99,6 +102,8 @@ namespace Net48.Tests
 			MessageEnumerator messages = new MessageQueue(".\\private$\\" + queue).GetMessageEnumerator2();
 			Assert.True(messages.MoveNext());
 			Assert.Contains("<Customer />", (string)messages.Current.Body);
+			Assert.Contains("An error occured while sending the message: ", Run(new FBMSMQSendXmlMessage(), false, queue,
+				"AssemblyPath", typeof(XmlOrder).Assembly.Location, "Type", "Net48.Tests.NoSuchOrder", "Values", "").Log.ToString());
 		}
 
 		[Fact]
