@@ -154,6 +154,7 @@ namespace FBTFSourceControl
 						// stored path.
 						properties.set_PropertyAsString("ExecutablePath", exe);
 					}
+					key.Close();
 				}
 			}
 			if (exe != null && !File.Exists(exe))
@@ -401,7 +402,7 @@ namespace FBTFSourceControl
 			comment = Context.ExpandExpression(comment, true);
 			if (comment == null || comment == "") 
 				return;
-			comment = comment.Replace('\n',' ');
+			comment = comment.Replace("\r\n", " ").Replace('\n',' ');
 			CommandLine.AddArgument("/comment", comment, qtDouble);
 		}
 
@@ -456,8 +457,8 @@ namespace FBTFSourceControl
 		}
 
 		/// <summary>
-		/// Produces name or name@scope, quoting each part if it contains a space. A scope that
-		/// fails to read or expand is left out.
+		/// Produces name or name@scope, quoting each part if it contains a space. A scope that is
+		/// empty or fails to read or expand is left out.
 		/// </summary>
 		protected void AddLabelName(IFBCustomActionExecuteContext Context, IFBCommandLineBuilder CommandLine)
 		{
@@ -487,7 +488,7 @@ namespace FBTFSourceControl
 			{ 
 				labelScope = null;
 			}
-			if (labelScope != null)
+			if (!string.IsNullOrEmpty(labelScope))
 			{
 				CommandLine.AddArgument(labelName + "@" + labelScope, null, qtNone);
 			}

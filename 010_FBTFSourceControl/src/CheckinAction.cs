@@ -58,7 +58,7 @@ namespace FBTFSourceControl
 			if (properties.get_PropertyAsBoolean("Override"))
 			{
 				string overrideTxt = properties.get_PropertyAsString("OverrideReason");
-				overrideTxt = overrideTxt.Replace('\n',' ');
+				overrideTxt = overrideTxt.Replace("\r\n", " ").Replace('\n',' ');
 				CommandLine.AddArgument("/override", overrideTxt, qtDouble);
 			}	
 			// Unlike most properties, the name here is "usePathnames" with a lowercase n.

@@ -35,6 +35,7 @@ namespace Net48.Tests
 		[InlineData("LockAction", "tf [lock] [a] [/lock:checkin] [/noprompt]", "usePathNames", "true", "LockCheckIn", "true")]
 		[InlineData("CheckInAction", "tf [checkin] [/comment:x y] [/noprompt] [/recursive]", "Comment", "x\ny", "Override", "false", "usePathnames", "false")]
 		[InlineData("LabelAction", "tf [label] [L 1@$/P] [/owner:DOMAIN\\o] [a] [/version:T] [/child:merge] [/recursive]", "labelname", "L 1", "labelscope", "$/P", "labelowner", "DOMAIN\\o", "childReplace", "false", "childMerge", "true")]
+		[InlineData("LabelAction", "tf [label] [L] [/owner:o] [a] [/version:T] [/child:merge] [/recursive]", "labelname", "L", "labelscope", "", "labelowner", "o", "childReplace", "false", "childMerge", "true")]
 		[InlineData("BranchAction", "tf [branch] [$/A] [$/B b] [/version:T] [/lock:none] [/noprompt] [/recursive]", "fromPath", "$/A", "toPath", "$/B b", "doGet", "true")]
 		[InlineData("MergeAction", "tf [merge] [/recursive] [/discard] [/version:T] [/preview] [/noprompt] [$/A] [$/B]", "fromPath", "$/A", "toPath", "$/B", "force", "false", "candidate", "false", "discard", "true", "preview", "true", "baseless", "false")]
 		[InlineData("DeleteShelveSetAction", "tf [shelve] [/delete] [s;o]", "shelvesetname", "s", "useOwner", "true", "Owner", "o")]
