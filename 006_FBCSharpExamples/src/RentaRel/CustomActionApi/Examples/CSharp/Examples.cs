@@ -178,8 +178,8 @@ namespace RentaRel.CustomActionApi.Examples.CSharp
         public override void OnOutput(string output, OutputType type)
         {
             // Only plain whoami output is a bare username; with /ALL or /USER the output holds
-            // tables, so it is not captured.
-            if ( !((bool)GetProperty("ShowAllDetails") || (bool)GetProperty("ShowUserDetails"))) {
+            // tables, and the error stream holds no name, so neither is captured.
+            if (type == OutputType.StdOut && !((bool)GetProperty("ShowAllDetails") || (bool)GetProperty("ShowUserDetails"))) {
                 _username = output.Trim();
             }
             
