@@ -265,8 +265,9 @@ namespace FBMSNMessenger
                             //We'll do the error checking for this conv-init now
                             if (isAborted) throw new FBMessengerException("Aborted.");
                             if (!conversationCreated) throw new FBMessengerException("Timed out waiting for the server to open a new conversation.");
-                            // The join handler is attached to this conversation's own switchboard,
-                            // so only joins in the current conversation set contactJoined.
+                            // The join handler is attached to this conversation's own switchboard
+                            // while its contact is awaited, so only joins in the current
+                            // conversation set contactJoined.
                             msngr_conv.Switchboard.ContactJoined += new ContactChangedEventHandler(this.OnContactJoined);
 
                             //Now we have our switchboard, we can invite the user
@@ -279,6 +280,7 @@ namespace FBMSNMessenger
                                 if ((contactJoined) || (isAborted)) break;
                                 Thread.Sleep(Timeslice);
                             }
+                            msngr_conv.Switchboard.ContactJoined -= new ContactChangedEventHandler(this.OnContactJoined);
 
                             if(isAborted) throw new FBMessengerException("Aborted.");
                             // A recipient who does not join is only logged, and the loop goes on
@@ -338,6 +340,11 @@ namespace FBMSNMessenger
                 }
                 // Every failure path ends as a false return. No exception leaves OnExecute.
                 return false;
+            }
+            finally
+            {
+                // Whatever the outcome, the session ends and every connection is closed.
+                messenger.Disconnect();
             }
             Context.SendLogMessage("Done.");
             return true;

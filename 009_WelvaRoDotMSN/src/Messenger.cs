@@ -210,6 +210,8 @@ namespace WelvaRo.DotMSN
 
 		internal void Invite(string account) { _processor.Send("CAL", account); }
 
+		internal void Close() { _processor.Disconnect(); }
+
 		public void SendTextMessage(TextMessage message)
 		{
 			_processor.SendPayload("MSG", "N", "MIME-Version: 1.0\r\nContent-Type: text/plain; charset=UTF-8\r\n\r\n" + message.Text);
@@ -240,6 +242,8 @@ namespace WelvaRo.DotMSN
 	/// <summary>A messenger client: connects, signs in and opens conversations, all answered by events.</summary>
 	public class Messenger
 	{
+		private readonly List<Conversation> _conversations = new List<Conversation>();
+
 		public Messenger()
 		{
 			Credentials = new Credentials();
@@ -268,8 +272,16 @@ namespace WelvaRo.DotMSN
 		public Conversation CreateConversation()
 		{
 			Conversation conversation = new Conversation(this);
+			_conversations.Add(conversation);
 			Nameserver.RequestSwitchboard(conversation);
 			return conversation;
+		}
+
+		/// <summary>Closes each conversation's switchboard and the connection to the server, which signs out.</summary>
+		public void Disconnect()
+		{
+			foreach (Conversation conversation in _conversations) conversation.Switchboard.Close();
+			NameserverProcessor.Disconnect();
 		}
 
 		internal void OnConversationCreated(Conversation conversation)

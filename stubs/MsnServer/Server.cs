@@ -5,7 +5,7 @@
 // from its command line:
 //   MsnServer.StandIn.exe [--port N] ACCOUNT:PASSWORD:online|offline[:CONTACT,CONTACT...] ...
 // Online accounts are simulated clients: invited, they join, and every message delivered to them
-// is printed. Offline ones never join.
+// is printed. Offline ones never join. Each sign-in and sign-out is printed too.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -74,7 +74,7 @@ namespace MsnServer
 		{
 			Stream stream = client.GetStream();
 			Account user = null;
-			string challenge = null;
+			string challenge = null, signedIn = null;
 			List<string> joined = new List<string>();
 			Action<string> send = line => { byte[] data = Encoding.UTF8.GetBytes(line + "\r\n"); stream.Write(data, 0, data.Length); };
 			try
@@ -98,7 +98,7 @@ namespace MsnServer
 							else if (c[2] == "MD5" && user != null && c[4] == Hash(challenge + user.Password))
 							{
 								send("USR " + id + " OK " + user.Name + " " + user.Name);
-								_log.WriteLine("{0} signed in", user.Name);
+								_log.WriteLine("{0} signed in", signedIn = user.Name);
 							}
 							else if (c[2] != "MD5" && _cookies.TryGetValue(c[3], out string owner) && owner == c[2])
 							{
@@ -140,6 +140,10 @@ namespace MsnServer
 			}
 			catch (ObjectDisposedException)
 			{
+			}
+			finally
+			{
+				if (signedIn != null) _log.WriteLine("{0} signed out", signedIn);
 			}
 		}
 

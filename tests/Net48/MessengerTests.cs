@@ -43,6 +43,7 @@ namespace Net48.Tests
 		{
 			Run(true);
 			Assert.Contains("Message for bob@x.com from alice@x.com: Build 7 done", ServerLog("Message for"));
+			Assert.Contains("alice@x.com signed out", ServerLog("signed out"));
 		}
 
 		[Fact]

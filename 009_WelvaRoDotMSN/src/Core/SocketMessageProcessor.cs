@@ -80,6 +80,13 @@ namespace WelvaRo.DotMSN.Core
 
 		internal event EventHandler ConnectionEstablished;
 
+		/// <summary>Closes the connection, open or still opening; the reader then stops.</summary>
+		internal void Disconnect()
+		{
+			TcpClient client = _client;
+			if (client != null) client.Close();
+		}
+
 		/// <summary>Sends "COMMAND trid arguments" and returns the transaction id.</summary>
 		internal int Send(string command, string arguments)
 		{
