@@ -52,7 +52,8 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge
                     throw new COMException("Invoke failed : " + excepInfo.bstrDescription, hr);
             }
             // A nonzero resultClass names the native class of the returned object, so the object
-            // is wrapped. A value of 0 means a plain value, and nil stays null; both are returned as is.
+            // is wrapped. A value of 0 means a plain value, and a nil object stays null; both are
+            // returned as is.
             if (resultClass != 0 && result[0] != null)
                 result[0] = _wrapperServices.CreateWrapper(result[0], resultClass);
             return result[0];
