@@ -81,7 +81,12 @@ namespace Net48.Tests
 			Host host = new Host("MachineName", "", "ProcessName", self, "IteratorVariable", "Pid");
 			Assert.True(host.Run(new ProcessIteratorAction()));
 			Assert.Contains("Variable Pid = " + System.Diagnostics.Process.GetCurrentProcess().Id, host.Log.ToString());
-			Assert.Contains(self, new ProcessIteratorAction().GetProcessNames(""));
+			// Mono reads each name only when asked, so a process that exits meanwhile throws; read again.
+			object[] names = null;
+			for (int tries = 1; ; tries++)
+				try { names = new ProcessIteratorAction().GetProcessNames(""); break; }
+				catch (System.InvalidOperationException) when (tries < 5) { }
+			Assert.Contains(self, names);
 		}
 	}
 }
