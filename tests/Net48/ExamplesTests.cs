@@ -82,7 +82,7 @@ namespace Net48.Tests
 			Assert.True(host.Run(new ProcessIteratorAction()));
 			Assert.Contains("Variable Pid = " + System.Diagnostics.Process.GetCurrentProcess().Id, host.Log.ToString());
 			// Mono reads each name only when asked, so a process that exits meanwhile throws; read again.
-			object[] names = null;
+			object[] names;
 			for (int tries = 1; ; tries++)
 				try { names = new ProcessIteratorAction().GetProcessNames(""); break; }
 				catch (System.InvalidOperationException) when (tries < 5) { }
