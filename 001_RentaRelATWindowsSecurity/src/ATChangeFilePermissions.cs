@@ -34,20 +34,20 @@ namespace RentaRel.ATWindowsSecurity
 			}
 			catch (FileNotFoundException)
 			{
-				Context.SendLogMessage("The file '" + Path + "' does not exist", StatusType.isfError);
+				Context.SendLogMessage("The file '" + Path + "' does not exist", StatusType.Error);
 				return false;
 			}
 			catch (IdentityNotMappedException)
 			{
-				Context.SendLogMessage("The user or group '" + User + "' could not be found", StatusType.isfError);
+				Context.SendLogMessage("The user or group '" + User + "' could not be found", StatusType.Error);
 				return false;
 			}
 			catch (Exception e)
 			{
-				Context.SendLogMessage("An error occured while applying permissions: " + e.Message, StatusType.isfError);
+				Context.SendLogMessage("An error occured while applying permissions: " + e.Message, StatusType.Error);
 				return false;
 			}
-			Context.SendLogMessage("Successfully updated permissions", StatusType.isfInfo);
+			Context.SendLogMessage("Successfully updated permissions", StatusType.Information);
 			return true;
 		}
 

@@ -78,20 +78,20 @@ namespace RentaRel.ATWindowsSecurity
 			}
 			catch (DirectoryNotFoundException)
 			{
-				Context.SendLogMessage("The directory '" + Path + "' does not exist", StatusType.isfError);
+				Context.SendLogMessage("The directory '" + Path + "' does not exist", StatusType.Error);
 				return false;
 			}
 			catch (IdentityNotMappedException)
 			{
-				Context.SendLogMessage("The user or group '" + User + "' could not be found", StatusType.isfError);
+				Context.SendLogMessage("The user or group '" + User + "' could not be found", StatusType.Error);
 				return false;
 			}
 			catch (Exception e)
 			{
-				Context.SendLogMessage("An error occured while applying permissions: " + e.Message, StatusType.isfError);
+				Context.SendLogMessage("An error occured while applying permissions: " + e.Message, StatusType.Error);
 				return false;
 			}
-			Context.SendLogMessage("Successfully updated permissions", StatusType.isfInfo);
+			Context.SendLogMessage("Successfully updated permissions", StatusType.Information);
 			return true;
 		}
 		public override bool OnValidate(ICustomActionValidateContext Context)
@@ -167,7 +167,7 @@ namespace RentaRel.ATWindowsSecurity
 				}
 				catch
 				{
-					SendLogMessage(StatusType.isfWarning, "Could not replace permissions on {0}.", info.FullName);
+					SendLogMessage(StatusType.Warning, "Could not replace permissions on {0}.", info.FullName);
 				}
 			}
 			
@@ -185,7 +185,7 @@ namespace RentaRel.ATWindowsSecurity
 				}
 				catch
 				{
-					SendLogMessage(StatusType.isfWarning, "Could not replace permissions on {0}.",info.FullName);
+					SendLogMessage(StatusType.Warning, "Could not replace permissions on {0}.",info.FullName);
 				}
 			}
 		}

@@ -25,25 +25,25 @@ namespace RentaRel.ATWindowsSecurity
 			}
 			catch (FileNotFoundException)
 			{
-				Context.SendLogMessage("The file '" + Path + "' can not be found", StatusType.isfError);
+				Context.SendLogMessage("The file '" + Path + "' can not be found", StatusType.Error);
 				return false;
 			}
 			catch (DirectoryNotFoundException)
 			{
-				Context.SendLogMessage("The directory '" + Path + "' can not be found", StatusType.isfError);
+				Context.SendLogMessage("The directory '" + Path + "' can not be found", StatusType.Error);
 				return false;
 			}
 			catch (IdentityNotMappedException)
 			{
-				Context.SendLogMessage("The user '" + User + "' can not be found", StatusType.isfError);
+				Context.SendLogMessage("The user '" + User + "' can not be found", StatusType.Error);
 				return false;
 			}
 			catch (Exception e)
 			{
-				Context.SendLogMessage("An error occured while changing the owner: " + e.Message, StatusType.isfError);
+				Context.SendLogMessage("An error occured while changing the owner: " + e.Message, StatusType.Error);
 				return false;
 			}
-			Context.SendLogMessage("Successfully changed the owner to " + User, StatusType.isfInfo);
+			Context.SendLogMessage("Successfully changed the owner to " + User, StatusType.Information);
 			return true;
 		}
 

@@ -31,12 +31,12 @@ namespace RentaRel.TeamFoundation.WorkItems
             {
                 // Expected failures already carry a message naming the step that failed, so it is
                 // logged unchanged.
-                Context.SendLogMessage(e.Message, StatusType.msgInformation);
+                Context.SendLogMessage(e.Message, StatusType.Information);
             }
             catch (Exception e)
             {
-                Context.SendLogMessage("An unexpected error occured : ", StatusType.msgInformation);
-                Context.SendLogMessage(e.Message, StatusType.msgInformation);
+                Context.SendLogMessage("An unexpected error occured : ", StatusType.Information);
+                Context.SendLogMessage(e.Message, StatusType.Information);
             }
             return false;
         }
@@ -142,7 +142,7 @@ namespace RentaRel.TeamFoundation.WorkItems
             {
                 throw new EWorkItemException("Could not expand work item query string : " + e.Message);
             }
-            Context.SendLogMessage("Work item query : " + queryString, StatusType.msgInformation);
+            Context.SendLogMessage("Work item query : " + queryString, StatusType.Information);
 
             WorkItemCollection results;
             try
@@ -154,7 +154,7 @@ namespace RentaRel.TeamFoundation.WorkItems
               throw new EWorkItemException("Could not execute query : " + e.Message);
             }
           
-            Context.SendLogMessage("Query returned " + results.Count.ToString() + " results.", StatusType.msgInformation);
+            Context.SendLogMessage("Query returned " + results.Count.ToString() + " results.", StatusType.Information);
 
             // A true Fail aborts the action. For example, with foGreaterThan and a count of 5, six
             // results fail and five pass.
@@ -226,11 +226,11 @@ namespace RentaRel.TeamFoundation.WorkItems
                 WorkItem wi;
 
                 workItemID = Convert.ToInt32(Context.ExpandExpression(props.get_PropertyAsString("workItemID"), true));
-                Context.SendLogMessage("Selecting Work Item ID " + workItemID.ToString(), StatusType.msgInformation);
+                Context.SendLogMessage("Selecting Work Item ID " + workItemID.ToString(), StatusType.Information);
                 if (props.get_PropertyAsBoolean("selectRevisionNumber"))
                 {
                     revNumber = Convert.ToInt32(Context.ExpandExpression(props.get_PropertyAsString("revisionNumber"), true));
-                    Context.SendLogMessage("(Revision " + revNumber.ToString() + ")", StatusType.msgInformation);
+                    Context.SendLogMessage("(Revision " + revNumber.ToString() + ")", StatusType.Information);
                 }
                 // The date is checked after the revision number, so when both are set the revision
                 // found for the date wins.
@@ -239,7 +239,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                     revDate = (double)props.get_PropertyAsDouble("revisionDate");
                     // The stored double is converted to a DateTime by Utils.DelphiDateTimeConvert.
                     asOf = Utils.DelphiDateTimeConvert(revDate);
-                    Context.SendLogMessage("(As of " + asOf.ToString() + ")", StatusType.msgInformation);
+                    Context.SendLogMessage("(As of " + asOf.ToString() + ")", StatusType.Information);
                     // Errors thrown here are wrapped by the catch below and then again by the
                     // outer catch. The logged message therefore carries both prefixes.
                     try
@@ -250,7 +250,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                             throw new EWorkItemException("Work item " + workItemID.ToString() + " does not exist for this date.");
                         }
                         revNumber = wi.Revision;
-                        Context.SendLogMessage("(Which gives revision " + revNumber.ToString() + ")", StatusType.msgInformation);
+                        Context.SendLogMessage("(Which gives revision " + revNumber.ToString() + ")", StatusType.Information);
                     }
                     catch (Exception e)
                     {
@@ -305,7 +305,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                 throw new EWorkItemException("No work item with ID " + workItemID.ToString() + " was found.");
             }
 
-            Context.SendLogMessage("Work item found.", StatusType.msgInformation);
+            Context.SendLogMessage("Work item found.", StatusType.Information);
             
             return result;
 
@@ -381,7 +381,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                 // factory.
                 if (!string.IsNullOrEmpty(user))
                 {
-                    Context.SendLogMessage(string.Format("Connecting to server '{0}' as '{1}'...", location, user), StatusType.msgInformation);
+                    Context.SendLogMessage(string.Format("Connecting to server '{0}' as '{1}'...", location, user), StatusType.Information);
 
                     string domainOrCredentialProvider = string.Empty;
                     if (user.Contains("\\"))
@@ -401,7 +401,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                 }
                 else
                 {
-                    Context.SendLogMessage(string.Format("Connecting to server '{0}' using current credentials...", location), StatusType.msgInformation);
+                    Context.SendLogMessage(string.Format("Connecting to server '{0}' using current credentials...", location), StatusType.Information);
                     server = TeamFoundationServerFactory.GetServer(location);
                 }
             }
@@ -413,7 +413,7 @@ namespace RentaRel.TeamFoundation.WorkItems
             // Authenticate
             try
             {
-                Context.SendLogMessage("Authenticating...", StatusType.msgInformation);
+                Context.SendLogMessage("Authenticating...", StatusType.Information);
                 // Authenticating before the store is created reports credential errors separately
                 // from store errors.
                 server.Authenticate();
@@ -451,18 +451,18 @@ namespace RentaRel.TeamFoundation.WorkItems
                 if (validation.Count == 1)
                 {
                     Context.SendLogMessage(string.Format("The following field has an invalid new value:"),
-                                           StatusType.msgInformation);
+                                           StatusType.Information);
                 }
                 else
                 {
                     Context.SendLogMessage(string.Format("The following {0} fields have invalid new values:", validation.Count.ToString()),
-                                           StatusType.msgInformation);
+                                           StatusType.Information);
                 }
 
                 foreach (Field field in validation)
                 {
                     Context.SendLogMessage(string.Format("Field Name : \"{0}\", New Value : \"{1}\"", field.Name, field.Value),
-                                           StatusType.msgInformation);
+                                           StatusType.Information);
                 }
 
                 throw new EWorkItemException("Validation Failed.");
@@ -489,7 +489,7 @@ namespace RentaRel.TeamFoundation.WorkItems
             {
                 if (fields.Count > 0)
                 {
-                    Context.SendLogMessage("Applying field values...", StatusType.msgInformation);
+                    Context.SendLogMessage("Applying field values...", StatusType.Information);
                 }
                 for (int index = 0; index < fields.Count; ++index)
                 {
@@ -535,7 +535,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                         case FieldType.String:
                         case FieldType.PlainText:
                         case FieldType.Html:
-                            Context.SendLogMessage("Setting field " + fname + " to '" + fvalue + "'", StatusType.msgInformation);
+                            Context.SendLogMessage("Setting field " + fname + " to '" + fvalue + "'", StatusType.Information);
                             currentField.Value = fvalue;
                             break;
                         case FieldType.Double:
@@ -547,7 +547,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                             {
                                 throw new EWorkItemException("Cannot convert " + fvalue + " to fit double-formatted field " + fname);
                             }
-                            Context.SendLogMessage("Setting field " + fname + " to double value " + dblFval.ToString(), StatusType.msgInformation);
+                            Context.SendLogMessage("Setting field " + fname + " to double value " + dblFval.ToString(), StatusType.Information);
                             currentField.Value = dblFval;
                             break;
                         case FieldType.DateTime:
@@ -559,7 +559,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                             {
                                 throw new EWorkItemException("Cannot convert " + fvalue + " to fit datetime field " + fname);
                             }
-                            Context.SendLogMessage("Setting field " + fname + " to DateTime value " + dtFval.ToString(), StatusType.msgInformation);
+                            Context.SendLogMessage("Setting field " + fname + " to DateTime value " + dtFval.ToString(), StatusType.Information);
                             currentField.Value = dtFval;
                             break;
                         case FieldType.History:
@@ -573,7 +573,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                             {
                                 throw new EWorkItemException("Cannot convert " + fvalue + " to fit Integer-formatted field " + fname);
                             }
-                            Context.SendLogMessage("Setting field " + fname + " to integer value " + intFval.ToString(), StatusType.msgInformation);
+                            Context.SendLogMessage("Setting field " + fname + " to integer value " + intFval.ToString(), StatusType.Information);
                             currentField.Value = intFval;
                             break;
                         case FieldType.TreePath:
@@ -581,7 +581,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                         default:
                             Context.SendLogMessage("Attempting to set field " + fname + " with unknown type " + currentField.FieldDefinition.FieldType.ToString() + 
                                                    " to value " + fvalue +
-                                                   ". This will almost certainly fail. Please report this message to support@vendor.example.", StatusType.msgWarning);
+                                                   ". This will almost certainly fail. Please report this message to support@vendor.example.", StatusType.Warning);
                             currentField.Value = fvalue;
                             break;
                     }

@@ -32,7 +32,7 @@ namespace RentaRel.TeamFoundation.WorkItems
             // Get server url & credentials 
 
             {
-                Context.SendLogMessage("Connecting to work item store...", StatusType.msgInformation);
+                Context.SendLogMessage("Connecting to work item store...", StatusType.Information);
                 workItemStore = GetWorkItemStore(Context);
             }
 
@@ -59,7 +59,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 
                 // Get project
                 {
-                    Context.SendLogMessage("Retrieving project " + projectName, StatusType.msgInformation);
+                    Context.SendLogMessage("Retrieving project " + projectName, StatusType.Information);
                     project = workItemStore.Projects[projectName];
                     // A missing project is reported by name, before the write rights are checked.
                     if (project == null)
@@ -74,7 +74,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 
                 // Get item type
                 {
-                    Context.SendLogMessage("Finding work item type " + itemTypeName, StatusType.msgInformation);
+                    Context.SendLogMessage("Finding work item type " + itemTypeName, StatusType.Information);
                     itemType = project.WorkItemTypes[itemTypeName];
                     if (itemType == null)
                     {
@@ -87,7 +87,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                     // The existing-item check matches on project, work item type and title.
                     if (failIfExists || editIfExists)
                     {
-                        Context.SendLogMessage("Checking to see if work item already exists...", StatusType.msgInformation);
+                        Context.SendLogMessage("Checking to see if work item already exists...", StatusType.Information);
                         String query = "SELECT Id FROM WorkItems " +
                                        "WHERE [Team Project] = @project " +
                                        "AND [Work Item Type] = @itemType " +
@@ -106,10 +106,10 @@ namespace RentaRel.TeamFoundation.WorkItems
                             }
                             else
                             {
-                                Context.SendLogMessage("Work item already exists. Editing fields only.", StatusType.msgWarning);
+                                Context.SendLogMessage("Work item already exists. Editing fields only.", StatusType.Warning);
                                 editOnly = true;
                                 newItem = workItemStore.Query(query, queryParams)[0];
-                                Context.SendLogMessage("Existing work item has Id " + newItem.Id, StatusType.msgInformation);
+                                Context.SendLogMessage("Existing work item has Id " + newItem.Id, StatusType.Information);
                                 // The existing item must be opened before its fields can be
                                 // changed.
                                 newItem.Open();
@@ -120,12 +120,12 @@ namespace RentaRel.TeamFoundation.WorkItems
                     // Create new work item
                     if (!editOnly)
                     {
-                        Context.SendLogMessage("Creating new work item...", StatusType.msgInformation);
+                        Context.SendLogMessage("Creating new work item...", StatusType.Information);
                         // The new item is not saved here. It is saved only after the edits and the
                         // optional validation.
                         newItem = new WorkItem(itemType);
                         newItem.Title = newItemName;
-                        Context.SendLogMessage("Saving new work item to store...", StatusType.msgInformation);
+                        Context.SendLogMessage("Saving new work item to store...", StatusType.Information);
                     }
                 }
             }
@@ -146,7 +146,7 @@ namespace RentaRel.TeamFoundation.WorkItems
             // Only new items log the Id, because an edited item already logged it.
             if (!editOnly)
             {
-                Context.SendLogMessage("New work item saved with Id " + newItem.Id, StatusType.msgSuccess);
+                Context.SendLogMessage("New work item saved with Id " + newItem.Id, StatusType.Success);
             }
 
             if (props.get_PropertyAsBoolean("saveWorkItemId"))

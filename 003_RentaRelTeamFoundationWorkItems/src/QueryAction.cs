@@ -31,7 +31,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 
             props = Context.Properties;
 
-            Context.SendLogMessage("Querying for work items...", StatusType.msgInformation);
+            Context.SendLogMessage("Querying for work items...", StatusType.Information);
             items = GetWorkItems(Context);
 
             bool logSummary = props.get_PropertyAsBoolean("logSummary");
@@ -87,7 +87,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                 // The starting capacity is only an estimate: one copy of the format per item.
                 outputBuffer = new StringBuilder(formatString.Length * items.Count);
 
-                Context.SendLogMessage("Writing formatted work item data to variable " + varName, StatusType.msgInformation);
+                Context.SendLogMessage("Writing formatted work item data to variable " + varName, StatusType.Information);
 
                 // Extract format items
                 //
@@ -139,14 +139,14 @@ namespace RentaRel.TeamFoundation.WorkItems
                         // simple summary log of id, state, title
                         //
                         Context.SendLogMessage(workItem.Id.ToString() + " (" + workItem.State.ToString() + ") : " + workItem.Title,
-                                               StatusType.msgInformation);
+                                               StatusType.Information);
                     }
                     else if (logDetails || logSpecificFields)
                     {
                         Context.SendLogMessage("Id " + workItem.Id.ToString() + " (" + workItem.Title + ")",
-                                               StatusType.msgInformation);
+                                               StatusType.Information);
                         Context.SendLogMessage("*".PadRight(30, '*'),
-                                               StatusType.msgInformation);
+                                               StatusType.Information);
 
                         if (logDetails)
                         {
@@ -154,7 +154,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 
                             foreach (Field field in workItem.Fields)
                             {
-                                Context.SendLogMessage(field.Name + "=" + field.Value, StatusType.msgInformation);
+                                Context.SendLogMessage(field.Name + "=" + field.Value, StatusType.Information);
                             }
                         }
                         else
@@ -175,21 +175,21 @@ namespace RentaRel.TeamFoundation.WorkItems
                                 }
                                 if (field != null)
                                 {
-                                    Context.SendLogMessage(field.Name + "=" + field.Value, StatusType.msgInformation);
+                                    Context.SendLogMessage(field.Name + "=" + field.Value, StatusType.Information);
                                 }
                             }
                         }
                         Context.SendLogMessage("*".PadRight(30, '*'),
-                                               StatusType.msgInformation);
+                                               StatusType.Information);
                         Context.SendLogMessage("",
-                                               StatusType.msgInformation);
+                                               StatusType.Information);
                     }
                     else
                     {
                         // write out to variable
                         //
                         Context.SendLogMessage("Id " + workItem.Id.ToString() + " (" + workItem.Title + ")",
-                                               StatusType.msgInformation);
+                                               StatusType.Information);
                         string resultWriter = formatString;
                         foreach (string currentItem in formatItems)
                         {
@@ -217,7 +217,7 @@ namespace RentaRel.TeamFoundation.WorkItems
             if (logFormattedFields)
             {
                 Context.SetVariable(varName, outputBuffer.ToString());
-                Context.SendLogMessage("Done.", StatusType.msgSuccess);
+                Context.SendLogMessage("Done.", StatusType.Success);
             }
         }
     }

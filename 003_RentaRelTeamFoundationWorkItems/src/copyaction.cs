@@ -17,17 +17,17 @@ namespace RentaRel.TeamFoundation.WorkItems
 		{
 			IPropertyStore Properties = Context.Properties;
 
-			Context.SendLogMessage("Querying for work item(s) to copy...", StatusType.statusInfo);
+			Context.SendLogMessage("Querying for work item(s) to copy...", StatusType.Information);
 			WorkItemStore store = GetWorkItemStore(Context);
 			WorkItemCollection collection = GetWorkItems(Context, store);
 			// An empty result is only a warning, so the action ends without failing.
 			if (collection.Count == 0)
 			{
-				Context.SendLogMessage("No work items to copy.", StatusType.statusWarning);
+				Context.SendLogMessage("No work items to copy.", StatusType.Warning);
 				return;
 			}
 			else if (collection.Count > 1)
-				Context.SendLogMessage("Query returned " + collection.Count + " work items to copy.", StatusType.statusInfo);
+				Context.SendLogMessage("Query returned " + collection.Count + " work items to copy.", StatusType.Information);
 
 			bool SetNewWorkItemType = Properties.get_PropertyAsBoolean("SetNewWorkItemType");
 			WorkItemType NewItemType = null;
@@ -59,7 +59,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 			// earlier copies saved and later ones uncopied.
 			foreach (WorkItem workItem in collection)
 			{
-				Context.SendLogMessage("Copying " + workItem.Title + " (Id " + workItem.Id + ")", StatusType.statusInfo);
+				Context.SendLogMessage("Copying " + workItem.Title + " (Id " + workItem.Id + ")", StatusType.Information);
 
 				WorkItem newItem;
 				if (SetNewWorkItemType)
@@ -77,7 +77,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 				try
 				{
 					newItem.Save();	
-					Context.SendLogMessage("Copied with Id " + newItem.Id, StatusType.statusInfo);
+					Context.SendLogMessage("Copied with Id " + newItem.Id, StatusType.Information);
 				}
 				catch (Exception excp)
 				{
@@ -85,7 +85,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 				}
 			}
 
-			Context.SendLogMessage("Done.", StatusType.statusSuccess);
+			Context.SendLogMessage("Done.", StatusType.Success);
 		}
 	}
 }

@@ -14,12 +14,12 @@ namespace RentaRel.TeamFoundation.WorkItems
 		{
 			WorkItemCollection collection = GetWorkItems(Context);
 			if (collection.Count > 1)
-				Context.SendLogMessage("Editing " + collection.Count.ToString() + " items...", StatusType.statusInfo);
+				Context.SendLogMessage("Editing " + collection.Count.ToString() + " items...", StatusType.Information);
 
 			for (int i = 0; i < collection.Count; i++)
 			{
 				WorkItem wi = collection[i];
-				Context.SendLogMessage("Editing item " + wi.Title + " (ID " + wi.Id + ")", StatusType.statusInfo);
+				Context.SendLogMessage("Editing item " + wi.Title + " (ID " + wi.Id + ")", StatusType.Information);
 				// The item must be opened for editing before the field changes are applied.
 				wi.Open();
 				ApplyWorkItemEdits(wi, Context);
@@ -27,7 +27,7 @@ namespace RentaRel.TeamFoundation.WorkItems
 				wi.Save();
 			}
 
-			Context.SendLogMessage("Finished editing.", StatusType.statusSuccess);
+			Context.SendLogMessage("Finished editing.", StatusType.Success);
 		}
 	}
 }

@@ -106,7 +106,7 @@ namespace IIS.Actions.IIS7
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage("Could not establish connection to IIS server. " + ex.Message, StatusType.error);
+        this.Context.SendLogMessage("Could not establish connection to IIS server. " + ex.Message, StatusType.Error);
         return false;
       }
 

@@ -88,11 +88,11 @@ namespace IIS.Actions.IIS7
         // the server's default pool.
         application.ApplicationPool = this.ApplicationPool;
         application.CommitChanges();
-        this.Context.SendLogMessage(string.Format("Application with path '{0}' has been created.", this.Path), RentaRel.CustomActionApi.Interop.StatusType.success);
+        this.Context.SendLogMessage(string.Format("Application with path '{0}' has been created.", this.Path), StatusType.Success);
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage(string.Format("Could not create the new application. {0}", ex.Message), RentaRel.CustomActionApi.Interop.StatusType.error);
+        this.Context.SendLogMessage(string.Format("Could not create the new application. {0}", ex.Message), StatusType.Error);
         return false;
       }
 

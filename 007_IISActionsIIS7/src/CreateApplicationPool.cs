@@ -70,11 +70,11 @@ namespace IIS.Actions.IIS7
         // The settings after Create are local until this Put; if it throws, the pool already
         // exists with its creation defaults.
         applicationPool.CommitChanges();
-        this.Context.SendLogMessage(string.Format("Created new application pool with name '{0}'.", this.Name), StatusType.success);
+        this.Context.SendLogMessage(string.Format("Created new application pool with name '{0}'.", this.Name), StatusType.Success);
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage("Could not create the new application pool. " + ex.Message, StatusType.error);
+        this.Context.SendLogMessage("Could not create the new application pool. " + ex.Message, StatusType.Error);
         return false;
       }
 

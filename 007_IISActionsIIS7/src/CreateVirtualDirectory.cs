@@ -86,11 +86,11 @@ namespace IIS.Actions.IIS7
         // Without this the AllowSubDirConfig value is never written; the directory already exists
         // if this throws.
         virtualDirectory.CommitChanges();
-        this.Context.SendLogMessage("Created new virtual directory.", StatusType.success);
+        this.Context.SendLogMessage("Created new virtual directory.", StatusType.Success);
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage("Could not create new virtual directory. " + ex.Message, StatusType.error);
+        this.Context.SendLogMessage("Could not create new virtual directory. " + ex.Message, StatusType.Error);
         return false;
       }
 

@@ -88,7 +88,7 @@ namespace IIS.Actions.IIS7
         // logs an error message.
         if (Site.Exists(this.Connection, this.Name))
         {
-          this.Context.SendLogMessage("Website has not been created as an existing site exists with the same name already exists.", StatusType.error);
+          this.Context.SendLogMessage("Website has not been created as an existing site exists with the same name already exists.", StatusType.Error);
           return this.IgnoreFailureIfExists;
         }
 
@@ -106,11 +106,11 @@ namespace IIS.Actions.IIS7
             this.HostHeader, 
             this.Protocol));
 
-        this.Context.SendLogMessage("Website created.", StatusType.success);
+        this.Context.SendLogMessage("Website created.", StatusType.Success);
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage("Could not create new website. " + ex.Message, RentaRel.CustomActionApi.Interop.StatusType.error);
+        this.Context.SendLogMessage("Could not create new website. " + ex.Message, StatusType.Error);
         return false;
       }
 

@@ -66,11 +66,11 @@ namespace IIS.Actions.IIS7
         // failure rather than being skipped.
         Application application = Application.Find(this.Connection, site.Name, this.Path);
         application.Delete();
-        this.Context.SendLogMessage(string.Format("Application with path '{0}' has been deleted.", this.Path), RentaRel.CustomActionApi.Interop.StatusType.success);
+        this.Context.SendLogMessage(string.Format("Application with path '{0}' has been deleted.", this.Path), RentaRel.CustomActionApi.Interop.StatusType.Success);
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage(string.Format("Could not delete the application. {0}", ex.Message), RentaRel.CustomActionApi.Interop.StatusType.error);
+        this.Context.SendLogMessage(string.Format("Could not delete the application. {0}", ex.Message), RentaRel.CustomActionApi.Interop.StatusType.Error);
         return false;
       }
 

@@ -28,11 +28,11 @@ namespace IIS.Actions.IIS7
 
                 this.Context.SendLogMessage(
                     string.Format("Deleted application pool with name '{0}'.", Name),
-                    StatusType.isrcInfo);
+                    StatusType.Information);
             }
             catch (System.Exception Exc)
             {
-                this.Context.SendLogMessage("Could not delete application pool. " + Exc.Message, StatusType.isrcError);
+                this.Context.SendLogMessage("Could not delete application pool. " + Exc.Message, StatusType.Error);
                 return false;
             }
 

@@ -66,11 +66,11 @@ namespace IIS.Actions.IIS7
         // step.
         VirtualDirectory virtualDirectory = VirtualDirectory.Find(this.Connection, site.Name, this.Path);
         virtualDirectory.Delete();
-        this.Context.SendLogMessage("Deleted virtual directory.", StatusType.success);
+        this.Context.SendLogMessage("Deleted virtual directory.", StatusType.Success);
       }
       catch (Exception ex)
       {
-        this.Context.SendLogMessage("Could not delete virtual directory. " + ex.Message, StatusType.error);
+        this.Context.SendLogMessage("Could not delete virtual directory. " + ex.Message, StatusType.Error);
         return false;
       }
 

@@ -29,13 +29,13 @@ namespace IIS.Actions.IIS7
                 Site site = this.UseWebsiteIndex ? Site.Find(this.Connection, this.WebsiteIndex.Value) : Site.Find(this.Connection, this.WebsiteName);
                 site.Delete();
 
-                this.Context.SendLogMessage("Website deleted.", StatusType.isrcInfo);
+                this.Context.SendLogMessage("Website deleted.", StatusType.Information);
             }
             catch (Exception Exc)
             {
                 // Any failure is logged with its message and turned into a false result instead of
                 // being rethrown.
-                this.Context.SendLogMessage("Could not delete website. " + Exc.Message, StatusType.isrcError);
+                this.Context.SendLogMessage("Could not delete website. " + Exc.Message, StatusType.Error);
                 return false;
             }
 

@@ -30,17 +30,17 @@ namespace IIS.Actions.IIS7
                 {
                     case IIS7.Action.Start:
                         pool.Start();
-                        this.Context.SendLogMessage("Application pool started.", StatusType.isrcInfo);
+                        this.Context.SendLogMessage("Application pool started.", StatusType.Information);
                         break;
 
                     case IIS7.Action.Stop:
                         pool.Stop();
-                        this.Context.SendLogMessage("Application pool stopped.", StatusType.isrcInfo);
+                        this.Context.SendLogMessage("Application pool stopped.", StatusType.Information);
                         break;
 
                     case IIS7.Action.Recycle:
                         pool.Recycle();
-                        this.Context.SendLogMessage("Application pool recycled.", StatusType.isrcInfo);
+                        this.Context.SendLogMessage("Application pool recycled.", StatusType.Information);
                         break;
                 }
             }
@@ -48,7 +48,7 @@ namespace IIS.Actions.IIS7
             {
                 // Action is read a second time here, so the message shows the enum name, for
                 // example 'Recycle'.
-                this.Context.SendLogMessage(string.Format("Could not '{0}' the application pool. {1}", Action, Exc.Message), StatusType.isrcError);
+                this.Context.SendLogMessage(string.Format("Could not '{0}' the application pool. {1}", Action, Exc.Message), StatusType.Error);
                 return false;
             }
 

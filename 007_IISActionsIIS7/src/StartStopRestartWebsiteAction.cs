@@ -47,17 +47,17 @@ namespace IIS.Actions.IIS7
                 {
                     case Action.Start:
                         site.Start();
-                        this.Context.SendLogMessage("Website started.", StatusType.isrcInfo);
+                        this.Context.SendLogMessage("Website started.", StatusType.Information);
                         break;
 
                     case Action.Stop:
                         site.Stop();
-                        this.Context.SendLogMessage("Website stopped.", StatusType.isrcInfo);
+                        this.Context.SendLogMessage("Website stopped.", StatusType.Information);
                         break;
 
                     case Action.Restart:
                         site.Restart();
-                        this.Context.SendLogMessage("Website restarted.", StatusType.isrcInfo);
+                        this.Context.SendLogMessage("Website restarted.", StatusType.Information);
                         break;
                 }
             }
@@ -65,7 +65,7 @@ namespace IIS.Actions.IIS7
             {
                 // The enum name appears inside the sentence, for example "Could not Restart
                 // website."
-                this.Context.SendLogMessage(string.Format("Could not {0} website. {1}", this.WebsiteAction, Exc.Message), StatusType.isrcError);
+                this.Context.SendLogMessage(string.Format("Could not {0} website. {1}", this.WebsiteAction, Exc.Message), StatusType.Error);
                 return false;
             }
 

@@ -1,14 +1,8 @@
 // Stand-in for the host's plug-in interfaces (RentaRel.CustomActionApi.Interop), as the plug-ins call them.
 namespace RentaRel.CustomActionApi.Interop
 {
-	/// <summary>One level with every name the plug-ins write for it; the runner prints the level.</summary>
-	public enum StatusType
-	{
-		Information = 0, msgInformation = 0, statusInfo = 0, isfInfo = 0, isrcInfo = 0, stNor = 0,
-		Warning = 1, msgWarning = 1, statusWarning = 1, isfWarning = 1, stV = 1,
-		Error = 2, error = 2, isfError = 2, isrcError = 2, stErr = 2,
-		Success = 3, success = 3, msgSuccess = 3, statusSuccess = 3
-	}
+	/// <summary>The level of a log line; the runner prints it.</summary>
+	public enum StatusType { Information, Warning, Error, Success }
 
 	public interface IStringsObject
 	{

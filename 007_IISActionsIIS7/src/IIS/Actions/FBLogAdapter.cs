@@ -23,13 +23,13 @@ namespace IIS.Actions
         switch (level)
         {
           case LogLevel.Warning:
-            status = StatusType.stV;
+            status = StatusType.Warning;
             break;
           case LogLevel.Error:
-            status = StatusType.stErr;
+            status = StatusType.Error;
             break;
           default:
-            status = StatusType.stNor;
+            status = StatusType.Information;
             break;
         }
         _context.SendLogMessage(message, status);
