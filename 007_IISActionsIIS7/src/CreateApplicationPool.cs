@@ -13,7 +13,7 @@ namespace IIS.Actions.IIS7
     : BaseIIS7Action
   {
     private const string Property_Name = "Name";
-    private const string Property_AutStart = "AutoStart";
+    private const string Property_AutoStart = "AutoStart";
     private const string Property_PipelineMode = "PipelineMode";
     private const string Property_FrameworkVersion = "FrameworkVersion";
     private const string Property_Enable32BitAppOnWin64 = "Enable32BitAppOnWin64";
@@ -26,7 +26,7 @@ namespace IIS.Actions.IIS7
 
     private bool AutoStart
     {
-      get { return (bool)this.GetProperty(Property_AutStart); }
+      get { return (bool)this.GetProperty(Property_AutoStart); }
     }
 
     private string FrameworkVersion

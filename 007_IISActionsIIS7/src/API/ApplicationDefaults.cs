@@ -26,7 +26,7 @@ namespace IIS.Actions.IIS7.API
 
     #region Properties
 
-    public ManagementBaseObject ApplicationsDefaultObject
+    public ManagementBaseObject ApplicationDefaultsObject
     {
       get { return _applicationDefaultsObject; }
     }

@@ -83,13 +83,13 @@ namespace IIS.Actions.IIS7.API
     /// </summary>
     public void Restart()
     {
-      int iis_stop_timeout_sec = 5;
+      int iis_stop_max_polls = 5;
       int idx = 0;
 
       Stop();
       while (GetState() != RuntimeState.Stopped)
       {
-        if (idx >= iis_stop_timeout_sec)
+        if (idx >= iis_stop_max_polls)
         {
           throw new ManagementException(string.Format("The site '{0}' did not stop within the allocated time.", this.Name));
         }
@@ -111,7 +111,7 @@ namespace IIS.Actions.IIS7.API
     public void CommitChanges()
     {
       if (_cachedApplicationDefaults != null)
-        _siteObject.SetPropertyValue("ApplicationDefaults", _cachedApplicationDefaults.ApplicationsDefaultObject);
+        _siteObject.SetPropertyValue("ApplicationDefaults", _cachedApplicationDefaults.ApplicationDefaultsObject);
       _siteObject.Put();
     }
 
