@@ -117,11 +117,11 @@ namespace IIS.Actions.IIS7
     {
       using (SecureString pwd = new SecureString())
       {
-        string plainPwd = this.Password;
         // Copies character by character into the SecureString; a null password would throw here
         // and surface as the connection error.
-        for (int i = 0; i < plainPwd.Length; pwd.AppendChar(plainPwd[i++]))
+        foreach (char c in this.Password)
         {
+          pwd.AppendChar(c);
         }
 
         return new Connection(this.Hostname, this.Username, pwd);
@@ -144,9 +144,9 @@ namespace IIS.Actions.IIS7
       ArrayList websites = new ArrayList();
       using (SecureString pwd = new SecureString())
       {
-        string plainPwd = password;
-        for (int i = 0; i < plainPwd.Length; pwd.AppendChar(plainPwd[i++]))
+        foreach (char c in password)
         {
+          pwd.AppendChar(c);
         }
 
         Connection connection = new Connection(serverName, username, pwd);
@@ -171,9 +171,9 @@ namespace IIS.Actions.IIS7
       ArrayList websiteIndexes = new ArrayList();
       using (SecureString pwd = new SecureString())
       {
-        string plainPwd = password;
-        for (int i = 0; i < plainPwd.Length; pwd.AppendChar(plainPwd[i++]))
+        foreach (char c in password)
         {
+          pwd.AppendChar(c);
         }
 
         Connection connection = new Connection(serverName, username, pwd);
@@ -195,9 +195,9 @@ namespace IIS.Actions.IIS7
       ArrayList applicationPools = new ArrayList();
       using (SecureString pwd = new SecureString())
       {
-        string plainPwd = password;
-        for (int i = 0; i < plainPwd.Length; pwd.AppendChar(plainPwd[i++]))
+        foreach (char c in password)
         {
+          pwd.AppendChar(c);
         }
 
         Connection connection = new Connection(serverName, username, pwd);

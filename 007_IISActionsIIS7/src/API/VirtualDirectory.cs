@@ -104,26 +104,12 @@ namespace IIS.Actions.IIS7.API
 
 
     /// <summary>
-    /// Doubles backslashes before escaping quotes so the quote's own escape is not doubled again,
-    /// e.g. a'b\c becomes a\'b\\c inside the WQL literal.
-    /// </summary>
-    private static string EscapeWql(string value)
-    {
-      if (value == null)
-      {
-        return null;
-      }
-
-      return value.Replace("\\", "\\\\").Replace("'", "\\'");
-    }
-
-    /// <summary>
     /// Returns the first match only and throws ManagementException when the site has no directory
     /// with this path; a null site name or path becomes an empty literal.
     /// </summary>
     public static VirtualDirectory Find(Connection connection, string siteName, string path)
     {
-      SelectQuery query = new SelectQuery(string.Format("SELECT * FROM VirtualDirectory WHERE SiteName = '{0}' AND Path = '{1}'", EscapeWql(siteName), EscapeWql(path)));
+      SelectQuery query = new SelectQuery(string.Format("SELECT * FROM VirtualDirectory WHERE SiteName = '{0}' AND Path = '{1}'", Connection.EscapeQueryValue(siteName), Connection.EscapeQueryValue(path)));
       ManagementObjectSearcher searcher = new ManagementObjectSearcher(connection.Scope, query);
       ManagementObjectCollection result = searcher.Get();
       foreach (ManagementObject item in result)
@@ -141,7 +127,7 @@ namespace IIS.Actions.IIS7.API
     /// </summary>
     public static IEnumerable<VirtualDirectory> Enumerate(Connection connection, string siteName)
     {
-      SelectQuery query = new SelectQuery(string.Format("SELECT * FROM VirtualDirectory WHERE SiteName = '{0}'", EscapeWql(siteName)));
+      SelectQuery query = new SelectQuery(string.Format("SELECT * FROM VirtualDirectory WHERE SiteName = '{0}'", Connection.EscapeQueryValue(siteName)));
       ManagementObjectSearcher searcher = new ManagementObjectSearcher(connection.Scope, query);
       ManagementObjectCollection result = searcher.Get();
       foreach (ManagementObject item in result)
