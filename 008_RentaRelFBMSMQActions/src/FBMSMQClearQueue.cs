@@ -49,9 +49,7 @@ namespace RentaRel.FBMSMQActions
 
 		public bool OnValidate(ICustomActionValidateContext Context)
 		{
-			bool flag = true;
-			flag = FBMSMQCommon.ValidateCommonOptions(Context);
-			return flag;
+			return FBMSMQCommon.ValidateCommonOptions(Context);
 		}
 
 		public bool SupportsAbort()

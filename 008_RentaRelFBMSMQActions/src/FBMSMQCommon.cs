@@ -105,26 +105,26 @@ namespace RentaRel.FBMSMQActions
 		/// </summary>
 		internal static bool ValidateCommonOptions(ICustomActionValidateContext Context)
 		{
-			bool flag = true;
+			bool isValid = true;
 			if (!Context.Properties.get_PropertyAsBoolean("IsPathSpecified"))
 			{
 				if (FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("QueueName")))
 				{
 					Context.SendValidationErrorMessage("Queue Name", "The name of the queue must be specified");
-					flag = false;
+					isValid = false;
 				}
 				if (FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("MachineName")))
 				{
 					Context.SendValidationErrorMessage("Machine Name", "The name of the machine the queue is located on must be specified");
-					flag = false;
+					isValid = false;
 				}
 			}
 			else if (FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("QueuePath")))
 			{
 				Context.SendValidationErrorMessage("Queue Path", "The path to the queue must be specified");
-				flag = false;
+				isValid = false;
 			}
-			return flag;
+			return isValid;
 		}
 
 		/// <summary>

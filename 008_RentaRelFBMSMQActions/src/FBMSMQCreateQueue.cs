@@ -70,18 +70,18 @@ namespace RentaRel.FBMSMQActions
 
 		public bool OnValidate(ICustomActionValidateContext Context)
 		{
-			bool flag = true;
+			bool isValid = true;
 			if (FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("Computer")))
 			{
 				Context.SendValidationErrorMessage("Computer", "The computer to create the queue on must be specified");
-				flag = false;
+				isValid = false;
 			}
 			if (FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("QueueName")))
 			{
 				Context.SendValidationErrorMessage("Queue Name", "A name for the Queue must be specified");
-				flag = false;
+				isValid = false;
 			}
-			return flag;
+			return isValid;
 		}
 
 		public bool SupportsAbort()

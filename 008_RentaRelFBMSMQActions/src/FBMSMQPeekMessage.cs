@@ -102,9 +102,7 @@ namespace RentaRel.FBMSMQActions
 
         public bool OnValidate(ICustomActionValidateContext Context)
         {
-            var flag = true;
-            flag = FBMSMQCommon.ValidateCommonOptions(Context);
-            return flag;
+            return FBMSMQCommon.ValidateCommonOptions(Context);
         }
 
         public bool SupportsAbort()

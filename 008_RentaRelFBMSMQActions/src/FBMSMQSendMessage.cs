@@ -29,8 +29,7 @@ namespace RentaRel.FBMSMQActions
 			{
 				throw new FileNotFoundException("The binary file could not be found");
 			}
-			byte[] array = File.ReadAllBytes(fileName);
-			return new Message(array, formatter)
+			return new Message(File.ReadAllBytes(fileName), formatter)
 			{
 				Label = messageLabel,
 				Priority = (MessagePriority)messagePriority
@@ -131,20 +130,20 @@ namespace RentaRel.FBMSMQActions
 
 		public bool OnValidate(ICustomActionValidateContext Context)
 		{
-			bool flag = true;
+			bool isValid = true;
 			if (FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("MessageLabel")))
 			{
 				Context.SendValidationErrorMessage("Message Label", "The label of the message must be specified");
-				flag = false;
+				isValid = false;
 			}
 			if ((MessageBodyType)Context.Properties.get_PropertyAsInteger("MessageBodyType") == MessageBodyType.BinaryFile && FBMSMQCommon.StringIsNullOrEmpty(Context.Properties.get_PropertyAsString("MessageBodyBinaryFilename")))
 			{
 				Context.SendValidationErrorMessage("Binary Filename", "The binary file to send must be specified");
-				flag = false;
+				isValid = false;
 			}
 			// Common checks run last so their errors are reported alongside the earlier ones.
-			flag = FBMSMQCommon.ValidateCommonOptions(Context) && flag;
-			return flag;
+			isValid = FBMSMQCommon.ValidateCommonOptions(Context) && isValid;
+			return isValid;
 		}
 
 		public bool SupportsAbort()

@@ -44,20 +44,20 @@ namespace RentaRel.FBMSMQActions
 					// returns false.
 					Assembly assemblyFile = Assembly.LoadFile(assemblyPath);
 					Type type = assemblyFile.GetType(typeName, true);
-					object obj = Activator.CreateInstance(type);
+					object body = Activator.CreateInstance(type);
 					PropertyInfo[] properties = type.GetProperties();
 					for (int i = 0; i < properties.Length; i++)
 					{
 						PropertyInfo propertyInfo = properties[i];
-						propertyInfo.SetValue(obj, "", null);
+						propertyInfo.SetValue(body, "", null);
 					}
 					FieldInfo[] fields = type.GetFields();
 					for (int j = 0; j < fields.Length; j++)
 					{
 						FieldInfo fieldInfo = fields[j];
-						fieldInfo.SetValue(obj, "");
+						fieldInfo.SetValue(body, "");
 					}
-					messageQueue.Send(obj);
+					messageQueue.Send(body);
 				}
 				catch (Exception exception)
 				{

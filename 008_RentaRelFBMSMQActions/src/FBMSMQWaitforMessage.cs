@@ -25,13 +25,13 @@ namespace RentaRel.FBMSMQActions
 		/// </summary>
 		private bool CompareMessage(ICustomActionExecuteContext Context, Message Msg)
 		{
-			bool flag = false;
+			bool matches = false;
 			string messageLabel = FBMSMQCommon.ExpandProperty(Context, "MessageLabel");
 			if (!FBMSMQCommon.StringIsNullOrEmpty(messageLabel))
 			{
-				flag = (string.Compare(Msg.Label, messageLabel, true) == 0 ? true : false);
+				matches = string.Compare(Msg.Label, messageLabel, true) == 0;
 			}
-			return flag;
+			return matches;
 		}
 
 		/// <summary>
@@ -40,7 +40,7 @@ namespace RentaRel.FBMSMQActions
 		/// </summary>
 		private bool IsTimeOut(DateTime startTime, int TimeoutPeriod)
 		{
-			return (DateTime.Now.CompareTo(startTime.AddMinutes((double)TimeoutPeriod)) <= -1 ? false : true);
+			return DateTime.Now.CompareTo(startTime.AddMinutes(TimeoutPeriod)) >= 0;
 		}
 
 		public bool OnExecute(ICustomActionExecuteContext Context)
