@@ -63,7 +63,6 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge
         public void Initialise(IDelphiClassInfoFactory ClassInfoFactory)
         {
             _delphiClassInfoSource = ClassInfoFactory;
-            AppDomain currentDomain = AppDomain.CurrentDomain;
             AssemblyName assemblyName = new AssemblyName("RentaRel.GeneratedWrappers");
             _assemblyBuilder = AssemblyBuilder.DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.Run);
             _moduleBuilder = _assemblyBuilder.DefineDynamicModule(assemblyName.Name + ".dll");
@@ -131,13 +130,13 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge
 
             IReadOnlyCollection properties = classInfo.Properties;
 
-            for (int i = 0; i < (int)properties.Count; i++)
+            for (int i = 0; i < properties.Count; i++)
             {
                 IDelphiPropertyInfo info = (IDelphiPropertyInfo)properties.GetItem(i);
                 AddProperty(newWrapper, info);
             }
             IReadOnlyCollection methods = classInfo.Methods;
-            for (int i = 0; i < (int)methods.Count; i++)
+            for (int i = 0; i < methods.Count; i++)
             {
                 IDelphiMethodInfo info = (IDelphiMethodInfo)methods.GetItem(i);
                 AddMethod(newWrapper, info);

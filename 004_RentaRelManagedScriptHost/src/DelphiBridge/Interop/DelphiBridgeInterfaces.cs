@@ -24,7 +24,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge.Interop
     /// </summary>
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeLibType((short)TypeLibTypeFlags.FDual)]
+    [TypeLibType(TypeLibTypeFlags.FDual)]
     [Guid("FD9F7AC4-F3B8-4D83-907B-1E22D34ED870")]
     public interface IDelphiClassInfo
     {
@@ -63,7 +63,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge.Interop
     [ComImport]
     [Guid("97F9E5B7-F88D-4598-A68D-39297D70A8C9")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeLibType((short)TypeLibTypeFlags.FDual)]
+    [TypeLibType(TypeLibTypeFlags.FDual)]
     public interface IDelphiClassInfoFactory
     {
         [MethodImpl(MethodImplOptions.InternalCall)]

@@ -35,7 +35,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge.Interop
     [ComImport]
     [Guid("2B389246-2DE6-4090-8B7F-079E5950B380")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeLibType((short)TypeLibTypeFlags.FDual)]
+    [TypeLibType(TypeLibTypeFlags.FDual)]
     public interface IReadOnlyCollection
     {
         [DispId(201)]
@@ -59,7 +59,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge.Interop
     [ComImport]
     [Guid("580A1A5E-3D80-41BF-A612-5AB077556CD2")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeLibType((short)TypeLibTypeFlags.FDual)]
+    [TypeLibType(TypeLibTypeFlags.FDual)]
     public interface IDelphiPropertyInfo
     {
         [DispId(201)]
@@ -85,7 +85,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge.Interop
     [ComImport]
     [Guid("45677FA9-B75D-4D2E-8156-52CD525FEC56")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeLibType((short)TypeLibTypeFlags.FDual)]
+    [TypeLibType(TypeLibTypeFlags.FDual)]
     public interface IDelphiMethodInfo
     {
         [DispId(201)]
@@ -104,7 +104,7 @@ namespace RentaRel.ManagedScriptHost.DelphiBridge.Interop
     [ComImport]
     [Guid("68499163-171B-4D76-B9D1-52106355B931")]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [TypeLibType((short)TypeLibTypeFlags.FDual)]
+    [TypeLibType(TypeLibTypeFlags.FDual)]
     public interface IDelphiParameterInfo
     {
         [DispId(201)]
