@@ -8,14 +8,12 @@ namespace RentaRel.CustomActionApi.Examples.CSharp
     {
         public override string GetExecutablePath()
         {
-            string result = Path.Combine(Environment.SystemDirectory, "cmd.exe");
-            return result;
+            return Path.Combine(Environment.SystemDirectory, "cmd.exe");
         }
 
         public override string GetStartDir()
         {
-            string result = ExpandProperty("StartDir", true);
-            return result;
+            return ExpandProperty("StartDir", true);
         }
 
         public override bool GetCommandLine(CommandLineBuilder commandLine)
@@ -127,8 +125,7 @@ namespace RentaRel.CustomActionApi.Examples.CSharp
             
             // Each name is boxed to object because the method returns object[]; an empty process
             // list gives an empty array.
-            object[] result = Array.ConvertAll(processes, p => (object)p.ProcessName);
-            return result;
+            return Array.ConvertAll(processes, p => (object)p.ProcessName);
         }
 
     }
@@ -140,8 +137,7 @@ namespace RentaRel.CustomActionApi.Examples.CSharp
 
         public override string GetExecutablePath()
         {
-            string result = Path.Combine(Environment.SystemDirectory, "whoami.exe");
-            return result;
+            return Path.Combine(Environment.SystemDirectory, "whoami.exe");
         }
 
         public override bool GetCommandLine(CommandLineBuilder commandLine)
