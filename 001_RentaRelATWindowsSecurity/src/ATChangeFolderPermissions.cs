@@ -19,8 +19,6 @@ namespace RentaRel.ATWindowsSecurity
 
 	public class ATChangeFolderPermissions : ATBasePermissionAction
 	{
-		private ICustomActionExecuteContext _context;
-		
 		public override bool OnExecute(ICustomActionExecuteContext Context)
 		{
 			base.OnExecute(Context);

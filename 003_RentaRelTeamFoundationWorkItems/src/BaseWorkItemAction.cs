@@ -236,7 +236,7 @@ namespace RentaRel.TeamFoundation.WorkItems
                 // found for the date wins.
                 if (props.get_PropertyAsBoolean("selectRevisionDate"))
                 {
-                    revDate = (double)props.get_PropertyAsDouble("revisionDate");
+                    revDate = props.get_PropertyAsDouble("revisionDate");
                     // The stored double is converted to a DateTime by Utils.DelphiDateTimeConvert.
                     asOf = Utils.DelphiDateTimeConvert(revDate);
                     Context.SendLogMessage("(As of " + asOf.ToString() + ")", StatusType.Information);
