@@ -25,8 +25,8 @@ namespace FBTFSourceControl
 		protected override void GetCommandArguments(IFBCustomActionExecuteContext Context, IFBCommandLineBuilder CommandLine)
 		{
 			IFBPropertyStore properties = Context.Properties;
-			string newPath = null;
-			string otherPath = null;
+			string sourcePath = null;
+			string destinationPath = null;
 
 			AddRecursion(Context, CommandLine);
 			if (properties.get_PropertyAsBoolean("force"))
@@ -53,18 +53,18 @@ namespace FBTFSourceControl
 			CommandLine.AddArgument("/noprompt", null, qtNone);
 			
 			if (!Context.TryExpandExpression("Source Path", properties.get_PropertyAsString("fromPath"), 
-                                             true, ref newPath))
+                                             true, ref sourcePath))
 			{
 				throw new Exception();
 			}
-			CommandLine.AddArgument("\"" + newPath + "\"", null, qtNone);
+			CommandLine.AddArgument("\"" + sourcePath + "\"", null, qtNone);
 
 			if (!Context.TryExpandExpression("Destination Path", 
-                                             properties.get_PropertyAsString("toPath"), true, ref otherPath))
+                                             properties.get_PropertyAsString("toPath"), true, ref destinationPath))
 			{
 				throw new Exception();
 			}
-			CommandLine.AddArgument("\"" + otherPath + "\"", null, qtNone);
+			CommandLine.AddArgument("\"" + destinationPath + "\"", null, qtNone);
 		}
 	}
 }
