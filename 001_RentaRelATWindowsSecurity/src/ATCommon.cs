@@ -8,7 +8,7 @@ using RentaRel.CustomActionApi.Interop;
 namespace RentaRel.ATWindowsSecurity {
 	public class ATCommon {
 		public static String ExpandProperty(ICustomActionExecuteContext Context, String PropertyName) {
-			IPropertiesObject PropertiesObj = Context.Properties;
+			IPropertyStore PropertiesObj = Context.Properties;
 			String PropertyValue = PropertiesObj.get_PropertyAsString(PropertyName);
             return Context.ExpandExpression(PropertyValue, true);
 		}

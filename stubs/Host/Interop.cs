@@ -19,12 +19,9 @@ namespace RentaRel.CustomActionApi.Interop
 		IStringsObject get_PropertyAsStrings(string Name);
 	}
 
-	/// <summary>The same store under the name ATCommon.cs uses.</summary>
-	public interface IPropertiesObject : IPropertyStore { }
-
 	public interface IOptionsObject
 	{
-		IPropertiesObject Properties { get; }
+		IPropertyStore Properties { get; }
 	}
 
 	public interface ICustomActionEvent
@@ -39,14 +36,14 @@ namespace RentaRel.CustomActionApi.Interop
 
 	public interface ICustomActionValidateContext
 	{
-		IPropertiesObject Properties { get; }
+		IPropertyStore Properties { get; }
 		string ExpandExpression(string Expression, bool Required);
 		void SendValidationErrorMessage(string PropertyName, string Message);
 	}
 
 	public interface ICustomActionExecuteContext
 	{
-		IPropertiesObject Properties { get; }
+		IPropertyStore Properties { get; }
 		bool IsStopSignalled { get; }
 		void SendLogMessage(string Message, StatusType Status);
 		string ExpandExpression(string Expression, bool Required);

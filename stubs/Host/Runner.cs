@@ -17,7 +17,7 @@ using FB50 = Interop.FB50CustomActionInterfaces;
 namespace HostStandIn
 {
 	/// <summary>Property values as text; a name that was never defined throws, as in the host.</summary>
-	public class PropertyStore : IPropertiesObject, FB40.IFBPropertyStore, FB50.IFBPropertyStore, IOptionsObject, FB40.IFBOptionsObject
+	public class PropertyStore : IPropertyStore, FB40.IFBPropertyStore, FB50.IFBPropertyStore, IOptionsObject, FB40.IFBOptionsObject
 	{
 		private readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
@@ -41,7 +41,7 @@ namespace HostStandIn
 
 		public IStringsObject get_PropertyAsStrings(string Name) { return new StringsObject(get_PropertyAsString(Name)); }
 
-		IPropertiesObject IOptionsObject.Properties { get { return this; } }
+		IPropertyStore IOptionsObject.Properties { get { return this; } }
 
 		FB40.IFBPropertyStore FB40.IFBOptionsObject.Properties { get { return this; } }
 	}
@@ -88,7 +88,7 @@ namespace HostStandIn
 
 		public HostContext(TextWriter log) { _log = log; }
 
-		public IPropertiesObject Properties { get { return Store; } }
+		public IPropertyStore Properties { get { return Store; } }
 
 		FB40.IFBPropertyStore FB40.IFBCustomActionExecuteContext.Properties { get { return Store; } }
 		FB40.IFBPropertyStore FB40.IFBCustomActionValidateContext.Properties { get { return Store; } }
