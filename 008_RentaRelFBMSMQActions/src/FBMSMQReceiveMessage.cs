@@ -66,8 +66,7 @@ namespace RentaRel.FBMSMQActions
 				object messageBody = messageBodyType == MessageBodyType.BinaryFile ? FBMSMQCommon.ReadBinaryBody(message) : message.Body;
 				Context.SendLogMessage("Message:", StatusType.Information);
 				Context.SendLogMessage(string.Concat("Message Label: ", message.Label), StatusType.Information);
-				object[] body = new object[] { "Message Body: ", messageBody };
-				Context.SendLogMessage(string.Concat(body), StatusType.Information);
+				Context.SendLogMessage(string.Concat("Message Body: ", messageBody), StatusType.Information);
 				Context.SendLogMessage(string.Concat("Message Priority: ", message.Priority.ToString()), StatusType.Information);
 				if (!FBMSMQCommon.StringIsNullOrEmpty(labelVariable))
 				{
