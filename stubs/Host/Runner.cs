@@ -78,8 +78,6 @@ namespace HostStandIn
 		FB40.IFBCustomActionExecuteContext, FB40.IFBCustomActionValidateContext,
 		FB50.IFBCustomActionExecuteContext, FB50.IFBCustomActionValidateContext
 	{
-		private static readonly string[] LevelNames = { "Information", "Warning", "Error", "Success" };
-
 		public readonly PropertyStore Store = new PropertyStore();
 		public readonly Dictionary<string, PropertyStore> Options = new Dictionary<string, PropertyStore>(StringComparer.OrdinalIgnoreCase);
 		public readonly Dictionary<string, string> Variables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -112,7 +110,7 @@ namespace HostStandIn
 		FB40.IFBOptionsObject FB40.IFBCustomActionExecuteContext.GetOptionsObject(string Category, string Name) { return Page(Category, Name); }
 		FB40.IFBOptionsObject FB40.IFBCustomActionValidateContext.GetOptionsObject(string Category, string Name) { return Page(Category, Name); }
 
-		public void SendLogMessage(string Message, StatusType Status) { _log.WriteLine("[" + LevelNames[(int)Status] + "] " + Message); }
+		public void SendLogMessage(string Message, StatusType Status) { _log.WriteLine("[" + Status + "] " + Message); }
 
 		public void SendLogMessage(string Message) { SendLogMessage(Message, StatusType.Information); }
 
